@@ -47,16 +47,6 @@ namespace windows.tests
 
         private string 写微信文件(string 子目录, int 字节数) => 写文件(Path.Combine(账号, 子目录, "f.dat"), 字节数, false);
 
-        private static 磁盘清理进度 运行到结束(磁盘清理服务 服务, 磁盘清理请求 请求)
-        {
-            var 结束 = new ManualResetEventSlim();
-            磁盘清理进度 最后 = null;
-            服务.进度更新 += 进度 => { if (!进度.正在运行) { 最后 = 进度; 结束.Set(); } };
-            Assert.True(服务.尝试开始(请求));
-            Assert.True(结束.Wait(TimeSpan.FromSeconds(60)));
-            return 最后;
-        }
-
         [Fact]
         public void 按释放量删除旧文件保留新文件()
         {
@@ -65,7 +55,7 @@ namespace windows.tests
             string 新 = 写文件(Path.Combine("Temp", "new.tmp"), 10, false);
             using (var 服务 = new 磁盘清理服务())
             {
-                var 结果 = 运行到结束(服务, new 磁盘清理请求
+                var 结果 = 清理规则测试.运行到结束(服务, new 磁盘清理请求
                 { 模式 = 磁盘清理模式.按释放量, 触发原因 = "测试", 目标释放字节 = 1L << 50 });
                 Assert.Equal(磁盘清理停止原因.候选耗尽, 结果.停止原因);
                 Assert.Equal(2, 结果.已删除文件数);
@@ -85,12 +75,12 @@ namespace windows.tests
             using (var 服务 = new 磁盘清理服务())
             {
                 var 请求 = new 磁盘清理请求 { 模式 = 磁盘清理模式.最大清理, 触发原因 = "测试", 排除微信数据 = true };
-                运行到结束(服务, 请求);
+                清理规则测试.运行到结束(服务, 请求);
                 Assert.False(File.Exists(新) || File.Exists(回收));
                 Assert.True(Directory.Exists(Path.GetDirectoryName(回收)));
                 Assert.True(File.Exists(微信缓存));
                 请求.排除微信数据 = false;
-                运行到结束(服务, 请求);
+                清理规则测试.运行到结束(服务, 请求);
                 Assert.False(File.Exists(微信缓存));
             }
         }

@@ -43,7 +43,7 @@ namespace windows.tests
             return 结果;
         }
 
-        private static 磁盘清理进度 运行到结束(磁盘清理服务 服务, 磁盘清理请求 请求)
+        internal static 磁盘清理进度 运行到结束(磁盘清理服务 服务, 磁盘清理请求 请求)
         {
             Assert.True(服务.尝试开始(请求));
             for (int i = 0; i < 600 && (服务.最新进度 == null || 服务.最新进度.正在运行); i++) Thread.Sleep(50);

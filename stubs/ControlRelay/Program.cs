@@ -19,9 +19,8 @@ public sealed class ControlRelayHub : Hub
 {
     public void Ready()
     {
-        var token = Context.GetHttpContext()?.Request.Query["access_token"].ToString();
-        if (string.IsNullOrEmpty(token))
-            token = Context.GetHttpContext()?.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
+        // The client uses only SSE or long polling, which send the token in the Authorization header.
+        var token = Context.GetHttpContext()?.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
         Console.WriteLine($"Ready: connection={Context.ConnectionId} token={token}");
     }
 }
