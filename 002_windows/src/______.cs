@@ -222,8 +222,9 @@ namespace windows
         {
             if (!自动清理已启用) return;
             // The conditions are rechecked on the pool thread because Dispose or disabling may
-            // happen between queuing and running.
-            ThreadPool.QueueUserWorkItem(_ => { try { lock (同步锁) { if (已释放 || !已启动调度 || !自动清理启用字段) return; 尝试开始(磁盘清理请求.自动请求(触发原因)); } } catch { } });
+            // happen between queuing and running; the start runs outside the lock, so progress
+            // subscribers are not called while it is held.
+            ThreadPool.QueueUserWorkItem(_ => { try { lock (同步锁) { if (已释放 || !已启动调度 || !自动清理启用字段) return; } 尝试开始(磁盘清理请求.自动请求(触发原因)); } catch { } });
         }
 
         public void 停止自动调度()

@@ -17,6 +17,7 @@ namespace windows
      
                 RegistryKey reg = Registry.ClassesRoot.OpenSubKey(子项);
                 string value = (string)reg.GetValue("CLSID");
+                reg.Close();
                 if ("{25336920-03F9-11cf-8FD0-00AA00686F13}".Equals(value))
                 {
                     return true;
@@ -34,12 +35,12 @@ namespace windows
             string 子项 = @"MIME\Database\Content Type\application/json";
 
             // Writing to HKEY_CLASSES_ROOT may need administrator rights; a null key after the
-            // create attempt still reaches SetValue.
+            // create attempt ends here after the message.
             RegistryKey reg = Registry.ClassesRoot.OpenSubKey(子项, true);
             if(reg == null)
             {
                 reg = Registry.ClassesRoot.CreateSubKey(子项);
-                if (reg == null) MessageBox.Show("OpenSubKeyCreateSubKey");
+                if (reg == null) { MessageBox.Show("OpenSubKeyCreateSubKey"); return; }
             }
             // Maps application/json to this CLSID so the embedded browser displays JSON instead of
             // offering a download.

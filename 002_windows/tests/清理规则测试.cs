@@ -78,6 +78,17 @@ namespace windows.tests
                 Assert.Equal(6, 结果.已删除文件数);
                 Assert.Equal(10 * GiB, 低.可用字节);
             }
+
+            // 界面订阅者同步回到界面线程、界面线程又读最新进度时，自动检查不能锁死。
+            using (var 服务 = new 磁盘清理服务(后端(20)))
+            {
+                int 卡住次数 = 0;
+                服务.进度更新 += 进度 => { if (!System.Threading.Tasks.Task.Run(() => 服务.最新进度).Wait(TimeSpan.FromSeconds(2))) Interlocked.Increment(ref 卡住次数); };
+                服务.启动();
+                for (int i = 0; i < 200 && (服务.最新进度 == null || 服务.最新进度.正在运行); i++) Thread.Sleep(50);
+                Assert.Equal(磁盘清理停止原因.空间正常, 服务.最新进度.停止原因);
+                Assert.Equal(0, 卡住次数);
+            }
         }
 
         [Fact]
