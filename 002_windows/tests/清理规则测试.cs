@@ -46,6 +46,11 @@ namespace windows.tests
         internal static 磁盘清理进度 运行到结束(磁盘清理服务 服务, 磁盘清理请求 请求)
         {
             Assert.True(服务.尝试开始(请求));
+            return 等到结束(服务);
+        }
+
+        private static 磁盘清理进度 等到结束(磁盘清理服务 服务)
+        {
             for (int i = 0; i < 600 && (服务.最新进度 == null || 服务.最新进度.正在运行); i++) Thread.Sleep(50);
             Assert.False(服务.最新进度.正在运行);
             return 服务.最新进度;
@@ -85,8 +90,7 @@ namespace windows.tests
                 int 卡住次数 = 0;
                 服务.进度更新 += 进度 => { if (!System.Threading.Tasks.Task.Run(() => 服务.最新进度).Wait(TimeSpan.FromSeconds(2))) Interlocked.Increment(ref 卡住次数); };
                 服务.启动();
-                for (int i = 0; i < 200 && (服务.最新进度 == null || 服务.最新进度.正在运行); i++) Thread.Sleep(50);
-                Assert.Equal(磁盘清理停止原因.空间正常, 服务.最新进度.停止原因);
+                Assert.Equal(磁盘清理停止原因.空间正常, 等到结束(服务).停止原因);
                 Assert.Equal(0, 卡住次数);
             }
         }
