@@ -336,7 +336,7 @@ namespace windows
                     更新空间(结果);
                 }
                 结果.当前阶段 = "扫描清理目标"; 发布(任务, 结果);
-                System.Collections.Generic.IReadOnlyList<磁盘清理目标> 目标集 = 应停止(请求, 结果, 截止时间Utc) ? new List<磁盘清理目标>() : 后端.发现目标(最大) ?? new List<磁盘清理目标>();
+                IReadOnlyList<磁盘清理目标> 目标集 = 应停止(请求, 结果, 截止时间Utc) ? new List<磁盘清理目标>() : 后端.发现目标(最大) ?? new List<磁盘清理目标>();
                 if (请求.排除微信数据 || 请求.模式 == 磁盘清理模式.自动)
                 {
                     // Automatic mode always leaves chat-app data alone; other modes do so only
@@ -480,14 +480,12 @@ namespace windows
         private bool 应停止(磁盘清理请求 请求, 磁盘清理进度 结果, DateTime 截止时间Utc)
         {
             if (DateTime.UtcNow >= 截止时间Utc) return true;
-            bool 已取消; lock (同步锁) 已取消 = 取消源.IsCancellationRequested;
-            if (已取消) return true;
+            lock (同步锁) { if (取消源.IsCancellationRequested) return true; }
             // Automatic runs also stop once disabled or once free space reaches 10 GiB.
             if (请求.模式 == 磁盘清理模式.自动) return !自动清理已启用 || 结果.当前可用字节 >= 自动目标阈值字节;
             return 请求.模式 == 磁盘清理模式.按释放量
-                ? 磁盘清理策略.已达到定量目标(
-                    结果.开始可用字节, 结果.当前可用字节, 请求.目标释放字节)
-                : false;
+                && 磁盘清理策略.已达到定量目标(
+                    结果.开始可用字节, 结果.当前可用字节, 请求.目标释放字节);
         }
         private void 更新空间(磁盘清理进度 结果)
         {
