@@ -42,7 +42,7 @@ public sealed class DeviceControlClient
 
     public async Task RunAsync(CancellationToken stopping)
     {
-        var delay = new Random();
+        var jitter = new Random();
         int attempt = 0;
         try
         {
@@ -87,7 +87,7 @@ public sealed class DeviceControlClient
                 session.Cancel();
                 return Task.CompletedTask;
             };
-            var reportedStable = DateTime.UtcNow;
+            var startedAt = DateTime.UtcNow;
             var context = new DeviceControlConnection(connection, options.DeviceId,
                 ready, Report, session, stopping);
             var subscriptions = new List<IDisposable>();
@@ -106,7 +106,7 @@ public sealed class DeviceControlClient
                 Report("connecting");
                 using (var startup = CancellationTokenSource.CreateLinkedTokenSource(session.Token))
                 { startup.CancelAfter(TimeSpan.FromSeconds(10)); await connection.StartAsync(startup.Token).ConfigureAwait(false); }
-                reportedStable = DateTime.UtcNow;
+                startedAt = DateTime.UtcNow;
                 // Features start only after StartAsync succeeded.
                 foreach (var feature in active) featureTasks.Add(Task.Run(() => RunFeature(feature, context)));
                 phase = "就绪心跳";
@@ -144,15 +144,15 @@ public sealed class DeviceControlClient
                 catch (Exception) { }
             }
             // Back-off resets only when the session lasted 60 s after StartAsync finished. A
-            // failed start leaves reportedStable at creation time, so it never resets.
-            if (DateTime.UtcNow - reportedStable >= TimeSpan.FromSeconds(60)) attempt = 0;
+            // failed start leaves startedAt at creation time, so it never resets.
+            if (DateTime.UtcNow - startedAt >= TimeSpan.FromSeconds(60)) attempt = 0;
                 }
                 finally { session.Dispose(); }
                 // Pause before the next attempt is min(30, 2^min(attempt, 5)) seconds plus 0–1 s
                 // of jitter, and attempt grows afterwards. Attempt 0 waits 1–2 s, attempt 3 waits
                 // 8–9 s, and attempt 5 or later waits 30–31 s (2^5=32 is capped).
                 await Task.Delay(TimeSpan.FromSeconds(
-                    Math.Min(30, Math.Pow(2, Math.Min(attempt++, 5))) + delay.NextDouble()),
+                    Math.Min(30, Math.Pow(2, Math.Min(attempt++, 5))) + jitter.NextDouble()),
                     stopping).ConfigureAwait(false);
             }
         }
